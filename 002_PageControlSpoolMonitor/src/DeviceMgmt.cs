@@ -98,9 +98,9 @@ namespace PageControlSpoolMonitor
         /// every path. If the server does not confirm, the new ServiceId stays in the local
         /// database and the result is LOCALONLY.
         /// </summary>
-        public async static Task<BravilorAPI.ToogleSpoolsDeviceMgmtResponse> SetServiceIdAsync(devListFormEntry devListFormEntry, string serviceId)
+        public async static Task<EprcAPI.ToogleSpoolsDeviceMgmtResponse> SetServiceIdAsync(devListFormEntry devListFormEntry, string serviceId)
         {
-            BravilorAPI.ToogleSpoolsDeviceMgmtResponse resp = new BravilorAPI.ToogleSpoolsDeviceMgmtResponse();
+            EprcAPI.ToogleSpoolsDeviceMgmtResponse resp = new EprcAPI.ToogleSpoolsDeviceMgmtResponse();
             try
             {
 
@@ -139,7 +139,7 @@ namespace PageControlSpoolMonitor
 
                 logger.Info("Printer ServiceId updated: " + devListFormEntry.devName + " ServiceId: " + serviceId);
                 //Trigger a FromServer request
-                var triggerResult = await BravilorAPI.toggleSpoolsAsync();
+                var triggerResult = await EprcAPI.toggleSpoolsAsync();
 
                 // Success needs both an "OK" result and this row's id in syncedIds. "OK" without
                 // the id counts as a failure.
@@ -178,9 +178,9 @@ namespace PageControlSpoolMonitor
         /// Order matters: the spooler setting is changed first, then the database, then the server
         /// sync. If the server does not confirm, the first two are reverted.
         /// </summary>
-        public async static Task<BravilorAPI.ToogleSpoolsDeviceMgmtResponse> ToggleDeviceAsync(devListFormEntry devListFormEntry, bool monitored)
+        public async static Task<EprcAPI.ToogleSpoolsDeviceMgmtResponse> ToggleDeviceAsync(devListFormEntry devListFormEntry, bool monitored)
         {
-            BravilorAPI.ToogleSpoolsDeviceMgmtResponse resp = new BravilorAPI.ToogleSpoolsDeviceMgmtResponse();
+            EprcAPI.ToogleSpoolsDeviceMgmtResponse resp = new EprcAPI.ToogleSpoolsDeviceMgmtResponse();
 
             try
             {
@@ -194,7 +194,7 @@ namespace PageControlSpoolMonitor
                 if (!ToogleKeepPrintedDocuments(devListFormEntry.devName, monitored))
                 {
                     //Print message to user
-                    BravilorAPI.notificationFromControllerAsync("A KeepPrintedDocument-et nem lehetett bekapcsolni a Formon keresztül! - Admin jog?");
+                    EprcAPI.notificationFromControllerAsync("A KeepPrintedDocument-et nem lehetett bekapcsolni a Formon keresztül! - Admin jog?");
                     Program.ToogleLock = false;
                     // Caught below, so the caller receives NOT OK with this message as badresult.
                     throw new Exception("Could not set KeepPrintedDoccuments setting!");
@@ -233,7 +233,7 @@ namespace PageControlSpoolMonitor
 
                 logger.Info("Printer status updated: " + devListFormEntry.devName + " " + monitored.ToString());
                 //Trigger a FromServer request
-                var triggerResult = await BravilorAPI.toggleSpoolsAsync();
+                var triggerResult = await EprcAPI.toggleSpoolsAsync();
 
                 if (triggerResult.result == "OK" && triggerResult.syncedIds.Contains(resp.id))
                 {

@@ -50,7 +50,7 @@ namespace PageControlSpoolMonitor
                     if (!PrinterInfo.KeepPrintedDocuments)
                     {
                         logger.Warn(printerFromDb.WindowsDeviceId + " - " + printerFromDb.CurrentName + " Keep printed was turned off!");
-                        BravilorAPI.notificationFromControllerAsync(printerFromDb.WindowsDeviceId + " - " + printerFromDb.CurrentName + "  a KeepPrintedDocument ki volt kapcsolva!");
+                        EprcAPI.notificationFromControllerAsync(printerFromDb.WindowsDeviceId + " - " + printerFromDb.CurrentName + "  a KeepPrintedDocument ki volt kapcsolva!");
 
                         // A failure to enable it is only logged and notified. The constructor
                         // still goes on to monitor the queue.
@@ -64,7 +64,7 @@ namespace PageControlSpoolMonitor
                 {
                     logger.Error("Cannot monitor printer: KeepPrintedDocuments setting cannot be enabled");
                     logger.Error(ex);
-                    BravilorAPI.notificationFromControllerAsync(printerFromDb.WindowsDeviceId + " - " + printerFromDb.CurrentName + "  a KeepPrintedDocument-et nem lehetett bekapcsolni!");
+                    EprcAPI.notificationFromControllerAsync(printerFromDb.WindowsDeviceId + " - " + printerFromDb.CurrentName + "  a KeepPrintedDocument-et nem lehetett bekapcsolni!");
                 }
 
             }
@@ -75,7 +75,7 @@ namespace PageControlSpoolMonitor
             if (printer.DriverName != printerFromDb.DriverName)
             {
                 logger.Warn("Printer was already in db, and driver was changed while the Monitor was not running! " + printer.PrinterName + " " + printerFromDb.DriverName + " -> " + printer.DriverName + " - Updating in db.");
-                BravilorAPI.notificationFromControllerAsync(printerFromDb.WindowsDeviceId + " - " + printerFromDb.CurrentName + " " + printerFromDb.DriverName + " -> " + printer.DriverName + " driver váltás történt!");
+                EprcAPI.notificationFromControllerAsync(printerFromDb.WindowsDeviceId + " - " + printerFromDb.CurrentName + " " + printerFromDb.DriverName + " -> " + printer.DriverName + " driver váltás történt!");
                 printerFromDb.DriverName = printer.DriverName;
                 Repo.UpdatePrinter(printerFromDb);
             }
@@ -208,7 +208,7 @@ namespace PageControlSpoolMonitor
                 else
                 {
                     logger.Warn("Keep printed setting become turned off for printer - " + e.PrinterInformation.PrinterName + " FAILED to turn it on again!");
-                    BravilorAPI.notificationFromControllerAsync("Keep printed setting become turned off for printer - " + e.PrinterInformation.PrinterName + " FAILED to turn it on again!");
+                    EprcAPI.notificationFromControllerAsync("Keep printed setting become turned off for printer - " + e.PrinterInformation.PrinterName + " FAILED to turn it on again!");
                 }
             }
 

@@ -13,8 +13,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
-using static EprcAPI;
-using static EprcAPIShared;
+using static PageControlSpoolMonitor.EprcAPI;
+using static PageControlSpoolMonitor.EprcAPIShared;
 using Settings = PageControlSpoolMonitor.Properties.Settings;
 
 namespace PageControlSpoolMonitor
@@ -36,7 +36,7 @@ namespace PageControlSpoolMonitor
             logger = logService.GetLogger(this.GetType().Name);
             logger.Debug("I am in WhatsUpper!");
             pc = pipeClient;
-            authO = authObj;
+            authO = EprcAPIShared.AuthObj;
         }
 
         /// <summary>
