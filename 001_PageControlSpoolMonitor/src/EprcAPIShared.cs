@@ -177,9 +177,8 @@ namespace PageControlSpoolMonitor
                     EPRCResponseObj.badresult = Settings.ProxyMode == 2 ? "NOCRED2" : "NOCRED";
                 }
 
-                // The 407 check runs after the NOCRED check and always sets result and badresult.
-                // A 407 in the outer or inner message overrides what the NOCRED branch set.
-                if ((ex.Message.Contains("407"))
+                // A 407 in the outer or inner message gives BADCRED; any other failure CONNEXP.
+                else if ((ex.Message.Contains("407"))
                     || ((ex.InnerException != null) && (ex.InnerException.Message.Contains("407"))))
                 {
                     EPRCResponseObj.result = $"ProxyMode {Settings.ProxyMode}. Proxy auth required. 407. Exception: " + ex.Message;
