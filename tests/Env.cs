@@ -21,9 +21,13 @@ namespace PageControlSpoolMonitor.Tests
         }
 
         public static string Spooler;
+        public static readonly Program Program = new Program();
 
         public static void Fresh()
         {
+            foreach (SpoolMonitor monitor in Program.monitors.Values)
+                monitor.StopMonitoringButKeepPrinted();
+            Program.monitors.Clear();
             if (File.Exists(Repo.DbFile))
                 File.Delete(Repo.DbFile);
             Repo.CreateLocalDb();

@@ -55,7 +55,7 @@ namespace PageControlSpoolMonitor.Tests
             listener.Start();
             var serve = Task.Run(() =>
             {
-                for (int i = 0; i < 2; i++)
+                while (listener.IsListening)
                 {
                     var ctx = listener.GetContext();
                     byte[] body = System.Text.Encoding.UTF8.GetBytes(ctx.Request.HttpMethod == "GET" ? "up" : "Notice: x{\"result\":\"OK\"}");
@@ -67,7 +67,6 @@ namespace PageControlSpoolMonitor.Tests
             Settings.Default.password = "@secret";
             Settings.Default.wsdl_url = url;
             var resp = await EprcAPIShared.PostEPRCGetJson<EprcAPIShared.GeneralResponse>("sayRoger", new { });
-            await serve;
             listener.Close();
             Assert.Equal("OK", resp.result);
             Assert.Equal("Notice: x{\"result\":\"OK\"} server url: " + url + "sayRoger", resp.badresult);
