@@ -18,6 +18,8 @@ namespace PageControlSpoolMonitor.Tests
         static Env()
         {
             log4net.Config.XmlConfigurator.Configure(new FileInfo(typeof(Program).Assembly.Location + ".config"));
+            Program.pipeServer = new PipeServer("monitor" + Guid.NewGuid().ToString("N"));
+            Program.wa = new WhatsUpper(new PipeClient("updater" + Guid.NewGuid().ToString("N")));
         }
 
         public static string Spooler;

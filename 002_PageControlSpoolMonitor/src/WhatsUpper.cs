@@ -501,7 +501,7 @@ namespace PageControlSpoolMonitor
         {
             // The names are sorted descending, so index 0 is the last name in ordinal order. For
             // the service and UI folders that entry is dropped below.
-            IEnumerable<string> filelist = from fl in Directory.GetFiles(targetDirectory) orderby fl descending select fl;
+            IEnumerable<string> filelist = from fl in Directory.GetFiles(targetDirectory) orderby fl descending select Path.GetFullPath(fl);
             List<string> logFileList = filelist.ToList();
             if (logFileList.Count == 0)
             {
