@@ -106,7 +106,12 @@ namespace PrinterQueueWatch
         public bool KeepPrintedDocuments
         {
             get => Now.Flag("KeepPrintedDocuments");
-            set => System.IO.File.WriteAllLines(File, System.IO.File.ReadAllLines(File).Where(l => !l.StartsWith("KeepPrintedDocuments", StringComparison.OrdinalIgnoreCase)).Concat(new[] { "KeepPrintedDocuments=" + value }));
+            set
+            {
+                // Written beside and renamed over the file, so a reader never sees it half written.
+                System.IO.File.WriteAllLines(File + ".new", System.IO.File.ReadAllLines(File).Where(l => !l.StartsWith("KeepPrintedDocuments", StringComparison.OrdinalIgnoreCase)).Concat(new[] { "KeepPrintedDocuments=" + value }));
+                System.IO.File.Replace(File + ".new", File, null);
+            }
         }
 
         public void Dispose()

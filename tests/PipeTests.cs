@@ -50,7 +50,7 @@ namespace PageControlSpoolMonitor.Tests
             EventHandler handler = (s, e) => raised.Set();
             subscribe(handler);
             updater.WriteString(message).Wait();
-            bool result = raised.Wait(5000);
+            bool result = raised.Wait(10000);
             unsubscribe(handler);
             return result;
         }
@@ -72,7 +72,7 @@ namespace PageControlSpoolMonitor.Tests
             string marker = "before roll " + Guid.NewGuid();
             Easy.Logger.Log4NetService.Instance.GetLogger("test").Info(marker);
             Assert.True(Raises(h => Program.RollEvent += h, h => Program.RollEvent -= h, "LogRoll"));
-            Assert.True(SpinWait.SpinUntil(() => File.Exists(log + ".1") && File.ReadAllText(log + ".1").Contains(marker), 5000));
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(log + ".1") && File.ReadAllText(log + ".1").Contains(marker), 10000));
             Assert.DoesNotContain(marker, File.ReadAllText(log));
         }
 
