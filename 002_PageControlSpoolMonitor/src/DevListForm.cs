@@ -29,10 +29,10 @@ namespace PageControlSpoolMonitor
             grid.Columns.Add(new DataGridViewCheckBoxColumn { Name = "status", HeaderText = "Monitored" });
             grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "serviceId", HeaderText = "Service id" });
             grid.Columns.Add(new DataGridViewTextBoxColumn { Name = "winConnectionStatus", HeaderText = "Windows status", ReadOnly = true });
-            grid.CurrentCellDirtyStateChanged += (s, e) =>
+            grid.CellContentClick += (s, e) =>
             {
-                if (grid.IsCurrentCellDirty && grid.CurrentCell is DataGridViewCheckBoxCell)
-                    grid.CommitEdit(DataGridViewDataErrorContexts.Commit);
+                if (e.RowIndex >= 0 && grid.Columns[e.ColumnIndex].Name == "status")
+                    grid.EndEdit();
             };
             grid.CellValueChanged += Grid_CellValueChanged;
             Controls.Add(grid);
