@@ -23,6 +23,7 @@ namespace PageControlSpoolMonitor.Tests
 
         public UpdaterPipe()
         {
+            Env.Fresh();
             string name = "updater" + Guid.NewGuid().ToString("N");
             var connected = new ManualResetEventSlim();
             updater = new ServerPipe(name, p => p.StartStringReaderAsync());
