@@ -14,17 +14,10 @@ namespace PageControlSpoolMonitor.Tests
     {
         public DeviceTests(Server server)
         {
-            Env.Fresh();
-            Settings.Default.ProxyMode = 1;
-            Settings.Default.wsdl_url = server.Url;
-            Settings.Default.password = "@secret";
+            server.Use();
         }
 
-        static bool Keep(string name) => new PrinterInformation(name, SpoolerApiConstantEnumerations.PrinterAccessRights.PRINTER_ACCESS_USE, false).KeepPrintedDocuments;
-
         static devListFormEntry Entry(string name) => DeviceMgmt.GetDevListFormEntries(true).Single(e => e.devName == name);
-
-        static void ServerGone() => Settings.Default.wsdl_url = $"http://127.0.0.1:{Env.FreePort()}/api/";
 
         [Fact]
         public void ListHasStoredRowsFirstThenNewPrintersWithWmiIds()
@@ -50,12 +43,12 @@ namespace PageControlSpoolMonitor.Tests
             var on = await DeviceMgmt.ToggleDeviceAsync(Entry("Alpha"), true);
             Assert.Equal("OK", on.result);
             Assert.Equal((1, "SWD\\PRINTENUM\\{Alpha}"), (Repo.GetPrinter(on.id).Status, Repo.GetPrinter(on.id).WindowsDeviceId));
-            Assert.True(Keep("Alpha"));
+            Assert.True(Env.Keep("Alpha"));
 
             var off = await DeviceMgmt.ToggleDeviceAsync(Entry("Alpha"), false);
             Assert.Equal(("OK", on.id), (off.result, off.id));
             Assert.Equal(0, Repo.GetPrinter(on.id).Status);
-            Assert.False(Keep("Alpha"));
+            Assert.False(Env.Keep("Alpha"));
             Assert.False(Program.ToogleLock);
         }
 
@@ -64,11 +57,11 @@ namespace PageControlSpoolMonitor.Tests
         {
             Env.AddPrinter("Alpha");
             long id = Repo.InsertPrinter(new Printer { CurrentName = "Alpha", Status = 0 });
-            ServerGone();
+            Env.ServerGone();
             var resp = await DeviceMgmt.ToggleDeviceAsync(Entry("Alpha"), true);
             Assert.Equal(("NOT OK", "LOCALONLY"), (resp.result, resp.badresult));
             Assert.Equal(0, Repo.GetPrinter(id).Status);
-            Assert.False(Keep("Alpha"));
+            Assert.False(Env.Keep("Alpha"));
 
             var missing = await DeviceMgmt.ToggleDeviceAsync(new devListFormEntry { devName = "Nowhere" }, true);
             Assert.Equal("NOT OK", missing.result);
@@ -83,7 +76,7 @@ namespace PageControlSpoolMonitor.Tests
             Assert.Equal("OK", resp.result);
             Assert.Equal(("S1", 0), (Repo.GetPrinter(resp.id).ServiceId, Repo.GetPrinter(resp.id).Status));
 
-            ServerGone();
+            Env.ServerGone();
             var local = await DeviceMgmt.SetServiceIdAsync(Entry("Alpha"), "S2");
             Assert.Equal(("NOT OK", "LOCALONLY"), (local.result, local.badresult));
             Assert.Equal("S2", Repo.GetPrinter(resp.id).ServiceId);

@@ -53,6 +53,10 @@ namespace PageControlSpoolMonitor.Tests
                 + $"Submitted={(submitted ?? new DateTime(2026, 1, 2, 3, 4, id % 60)):s}\nTotalPages=7\nPagesPrinted=7\nCopies=1\nStatus={status}\n");
         }
 
+        public static bool Keep(string name) => new PrinterQueueWatch.PrinterInformation(name, PrinterQueueWatch.SpoolerApiConstantEnumerations.PrinterAccessRights.PRINTER_ACCESS_USE, false).KeepPrintedDocuments;
+
+        public static void ServerGone() => Properties.Settings.Default.wsdl_url = $"http://127.0.0.1:{FreePort()}/api/";
+
         public static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);

@@ -20,19 +20,14 @@ namespace PageControlSpoolMonitor.Tests
 
         public JobTests(Server server)
         {
-            Env.Fresh();
+            server.Use();
             this.server = server;
             seen = server.Eprc.Requests.Count;
-            Settings.Default.ProxyMode = 1;
-            Settings.Default.wsdl_url = server.Url;
-            Settings.Default.password = "@secret";
         }
 
         static void Until(Func<bool> condition, int ms = 25000) => Assert.True(SpinWait.SpinUntil(condition, ms));
 
         static string Spool(int id, string ext) => Path.Combine(Env.Spooler, "spool", id.ToString("00000") + ext);
-
-        static bool Keep(string name) => new PrinterInformation(name, SpoolerApiConstantEnumerations.PrinterAccessRights.PRINTER_ACCESS_USE, false).KeepPrintedDocuments;
 
         static Printer Monitor(string name, string driver = "Driver P1")
         {
@@ -62,7 +57,7 @@ namespace PageControlSpoolMonitor.Tests
         [Fact]
         public void WithTheServerGoneThePrintStaysForTheNextReport()
         {
-            Settings.Default.wsdl_url = $"http://127.0.0.1:{Env.FreePort()}/api/";
+            Env.ServerGone();
             Monitor("P1");
             Env.WriteJob(22, "P1", PostScript);
             Until(() => !File.Exists(Spool(22, ".SHD")));
@@ -78,7 +73,7 @@ namespace PageControlSpoolMonitor.Tests
             Env.AddPrinter("P1");
             Env.WriteJob(23, "P1", PostScript, user: "known", submitted: submitted);
             Env.WriteJob(24, "P1", PostScript, user: "new");
-            Settings.Default.wsdl_url = $"http://127.0.0.1:{Env.FreePort()}/api/";
+            Env.ServerGone();
             Monitor("P1");
             Until(() => !File.Exists(Spool(24, ".SHD")));
             Thread.Sleep(1000);
@@ -90,18 +85,18 @@ namespace PageControlSpoolMonitor.Tests
         public void KeepPrintedDocumentsIsKeptOnWhileTheRowIsOne()
         {
             var row = Monitor("P1", driver: "Old driver");
-            Assert.True(Keep("P1"));
+            Assert.True(Env.Keep("P1"));
             Assert.Equal("Driver P1", Repo.GetPrinter(row.Id).DriverName);
 
             new PrinterInformation("P1", SpoolerApiConstantEnumerations.PrinterAccessRights.PRINTER_ALL_ACCESS, false).KeepPrintedDocuments = false;
-            Until(() => Keep("P1"), 5000);
+            Until(() => Env.Keep("P1"), 5000);
 
             var stored = Repo.GetPrinter(row.Id);
             stored.Status = 0;
             Repo.UpdatePrinter(stored);
             new PrinterInformation("P1", SpoolerApiConstantEnumerations.PrinterAccessRights.PRINTER_ALL_ACCESS, false).KeepPrintedDocuments = false;
             Thread.Sleep(1500);
-            Assert.False(Keep("P1"));
+            Assert.False(Env.Keep("P1"));
         }
 
         [Fact]
@@ -114,7 +109,7 @@ namespace PageControlSpoolMonitor.Tests
 
             Env.Program.monitors[row.Id].StopMonitoringButKeepPrinted();
             Env.Program.monitors.Clear();
-            Assert.True(Keep("P1 renamed"));
+            Assert.True(Env.Keep("P1 renamed"));
         }
     }
 }

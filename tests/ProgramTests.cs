@@ -18,13 +18,13 @@ namespace PageControlSpoolMonitor.Tests
 
             Program.CallLocalDbChangedEvent(this, "test");
             Assert.Equal(new[] { row.Id }, Env.Program.monitors.Keys);
-            Assert.True(new PrinterInformation("P1", SpoolerApiConstantEnumerations.PrinterAccessRights.PRINTER_ACCESS_USE, false).KeepPrintedDocuments);
+            Assert.True(Env.Keep("P1"));
 
             row.Status = 0;
             Repo.UpdatePrinter(row);
             Program.CallLocalDbChangedEvent(this, "test");
             Assert.Empty(Env.Program.monitors);
-            Assert.False(new PrinterInformation("P1", SpoolerApiConstantEnumerations.PrinterAccessRights.PRINTER_ACCESS_USE, false).KeepPrintedDocuments);
+            Assert.False(Env.Keep("P1"));
         }
     }
 }

@@ -23,6 +23,15 @@ namespace PageControlSpoolMonitor.Tests
             Eprc.Start();
         }
 
+        /// <summary>A new database and spooler, and the program's settings pointed at this server.</summary>
+        public void Use()
+        {
+            Env.Fresh();
+            Settings.Default.ProxyMode = 1;
+            Settings.Default.wsdl_url = Url;
+            Settings.Default.password = "@secret";
+        }
+
         public void Dispose() { Eprc.Stop(); }
     }
 
@@ -36,12 +45,9 @@ namespace PageControlSpoolMonitor.Tests
 
         public ServerTests(Server server)
         {
-            Env.Fresh();
+            server.Use();
             eprc = server.Eprc;
             seen = eprc.Requests.Count;
-            Settings.Default.ProxyMode = 1;
-            Settings.Default.wsdl_url = server.Url;
-            Settings.Default.password = "@secret";
         }
 
         List<(string Function, JObject Body)> Sent(string function) => eprc.Requests.Skip(seen).Where(r => r.Function == function).ToList();
@@ -166,7 +172,7 @@ namespace PageControlSpoolMonitor.Tests
             Assert.False(Program.serviceStatus.AuthOk);
             Assert.True(Program.serviceStatus.ServerOk);
 
-            Settings.Default.wsdl_url = $"http://127.0.0.1:{Env.FreePort()}/api/";
+            Env.ServerGone();
             await Ask(null);
             Assert.False(Program.serviceStatus.ServerOk);
         }
