@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using PrinterQueueWatch;
 using Xunit;
-using Settings = PageControlSpoolMonitor.Properties.Settings;
 
 namespace PageControlSpoolMonitor.Tests
 {

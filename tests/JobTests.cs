@@ -5,7 +5,6 @@ using System.Threading;
 using Newtonsoft.Json.Linq;
 using PrinterQueueWatch;
 using Xunit;
-using Settings = PageControlSpoolMonitor.Properties.Settings;
 
 namespace PageControlSpoolMonitor.Tests
 {

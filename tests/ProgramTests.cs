@@ -1,5 +1,3 @@
-using System.IO;
-using PrinterQueueWatch;
 using Xunit;
 
 namespace PageControlSpoolMonitor.Tests
