@@ -73,7 +73,7 @@ namespace PageControlSpoolMonitor.Tests
             string marker = "before roll " + Guid.NewGuid();
             Easy.Logger.Log4NetService.Instance.GetLogger("test").Info(marker);
             Assert.True(Raises(h => Program.RollEvent += h, h => Program.RollEvent -= h, "LogRoll"));
-            Assert.True(SpinWait.SpinUntil(() => File.Exists(log + ".1") && File.ReadAllText(log + ".1").Contains(marker), 10000));
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(log + ".1") && File.ReadAllText(log + ".1").Contains(marker) && File.Exists(log), 10000));
             Assert.DoesNotContain(marker, File.ReadAllText(log));
         }
 
