@@ -10,13 +10,15 @@ using Xunit;
 namespace PageControlSpoolMonitor.Tests
 {
     /// <summary>
-    /// What every test starts from: a new local database, an empty stand-in spooler and log4net
-    /// configured from the program's own config.
+    /// What every test starts from: the program's data folders as Main makes them, a new local
+    /// database, an empty stand-in spooler and log4net configured from the program's own config.
     /// </summary>
     static class Env
     {
         static Env()
         {
+            foreach (string folder in new[] { "logs", "serviceLogs", "UIlogs" })
+                Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "/Rendes/SpoolMonitor/" + folder);
             log4net.Config.XmlConfigurator.Configure(new FileInfo(typeof(Program).Assembly.Location + ".config"));
             Program.pipeServer = new PipeServer("monitor" + Guid.NewGuid().ToString("N"));
             Program.wa = new WhatsUpper(new PipeClient("updater" + Guid.NewGuid().ToString("N")));
