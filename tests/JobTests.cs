@@ -102,9 +102,13 @@ namespace PageControlSpoolMonitor.Tests
         public void RenameAndDriverChangeWhileRunningAreStored()
         {
             var row = Monitor("P1");
+            row.ServiceId = "S-1";
+            Repo.UpdatePrinter(row);
+            Program.CallLocalDbChangedEvent(null, "test");
             string file = Path.Combine(Env.Spooler, "printers", "P1.txt");
             File.WriteAllText(file, File.ReadAllText(file).Replace("Name=P1", "Name=P1 renamed").Replace("DriverName=Driver P1", "DriverName=New driver"));
             Until(() => Repo.GetPrinter(row.Id).CurrentName == "P1 renamed" && Repo.GetPrinter(row.Id).DriverName == "New driver", 5000);
+            Assert.Equal("S-1", Repo.GetPrinter(row.Id).ServiceId);
 
             Env.Program.monitors[row.Id].StopMonitoringButKeepPrinted();
             Env.Program.monitors.Clear();

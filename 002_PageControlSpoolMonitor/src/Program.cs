@@ -114,7 +114,9 @@ namespace PageControlSpoolMonitor
 
         /// <summary>
         /// Brings the running monitors in line with the printer table: one for each row with
-        /// Status 1 that the spooler has, none for the others.
+        /// Status 1 that the spooler has, none for the others. A running monitor keeps the row it
+        /// was started with and writes it back on a rename, so each one still monitored is
+        /// restarted with the row as stored now.
         /// </summary>
         internal void SyncMonitors()
         {
@@ -124,9 +126,12 @@ namespace PageControlSpoolMonitor
                 return;
             }
             var monitored = printers.Where(p => p.Status == 1).ToDictionary(p => p.Id);
-            foreach (int id in monitors.Keys.Where(id => !monitored.ContainsKey(id)).ToList())
+            foreach (int id in monitors.Keys.ToList())
             {
-                monitors[id].StopMonitoring();
+                if (monitored.ContainsKey(id))
+                    monitors[id].StopMonitoringButKeepPrinted();
+                else
+                    monitors[id].StopMonitoring();
                 monitors.Remove(id);
             }
             var installed = new PrintServer().Printers.Cast<PrinterInformation>().ToList();
