@@ -14,6 +14,8 @@ namespace PageControlSpoolMonitor.Tests
         [Fact]
         public void NewFileGetsBothTablesAndRowsRoundTrip()
         {
+            File.Delete(Repo.DbFile);
+            Assert.True(Repo.CreateLocalDb());
             long printerId = Repo.InsertPrinter(new Printer { CurrentName = "P1", Status = 1, ServiceId = "S1" });
             Assert.Equal("S1", Repo.GetPrinter(printerId).ServiceId);
 

@@ -21,7 +21,7 @@ namespace PageControlSpoolMonitor
             string sql;
             if (File.Exists(DbFile) && new FileInfo(DbFile).Length > 0)
             {
-                var connection = SimpleDbConnection();
+                using var connection = SimpleDbConnection();
                 connection.Open();
                 if (connection.Query("PRAGMA table_info('Printers');").AsList().Count < 10)
                 {
@@ -34,7 +34,7 @@ namespace PageControlSpoolMonitor
             {
                 Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Belbenor\\SpoolMonitor\\");
                 SQLiteConnection.CreateFile(DbFile);
-                var connection = SimpleDbConnection();
+                using var connection = SimpleDbConnection();
                 connection.Open();
                 sql = @"CREATE TABLE 'Prints' (
 	                    `Id`	INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT,
@@ -72,7 +72,7 @@ namespace PageControlSpoolMonitor
 	                    `PortName`  TEXT
                     );
                     ";
-                if (connection.Execute(sql) > 0)
+                if (connection.Execute(sql) >= 0)
                 {
                     return true;
                 }

@@ -37,7 +37,7 @@ namespace PageControlSpoolMonitor
             {
                 Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Belbenor\\SpoolMonitor\\");
                 SQLiteConnection.CreateFile(DbFile);
-                SQLiteConnection connection = SimpleDbConnection();
+                using SQLiteConnection connection = SimpleDbConnection();
                 connection.Open();
                 var tableCommand = @"CREATE TABLE 'Prints' (
 	                    `Id`	INTEGER NOT NULL PRIMARY KEY AUTOINCREMENT,
@@ -75,15 +75,13 @@ namespace PageControlSpoolMonitor
 	                    `PortName`  TEXT
                     );
                     ";
-                // Execute returns rows changed, and CREATE TABLE changes none, so this can report
-                // false even when both tables were made.
-                return (connection.Execute(tableCommand)>0);
+                // Execute returns rows changed, and CREATE TABLE changes none; a failure throws.
+                return (connection.Execute(tableCommand)>=0);
 
             }
             else
             {
-                // This connection is not disposed.
-                var connection = SimpleDbConnection();
+                using var connection = SimpleDbConnection();
                 connection.Open();
                 // Older databases have nine Printers columns; the tenth, ServiceId, is added in
                 // place. Any count of ten or more is left alone.
