@@ -18,6 +18,7 @@ namespace PageControlSpoolMonitor.Tests
         [InlineData("@PJL JOB\n@PJL XCPT \t<copies syntax=\"integer\">5</copies>\n@PJL XCPT \t<job-originating-user-name syntax=\"name\" xml:space=\"preserve\">cecil</job-originating-user-name>\n@PJL ENTER LANGUAGE = PCLXL\n", 7, 5, "PCLXL cecil")]
         [InlineData("\u001b\u0001@EJL \n@EJL SET QT=2 DL=1\n@EJL JI USER=\"dora\" MACHINE=\"WS\"\n@EJL JI PAGES=\"6\"\n", 6, 2, "EJL dora")]
         [InlineData("binary data\n", 7, 1, "RAW")]
+        [InlineData("@PJL ENTER LANGUAGE = PCL\n", 7, 1, "PCL")]
         public void SpoolFileGivesPagesCopiesAndUser(string spl, int pages, int copies, string details)
         {
             Env.AddPrinter("P1");

@@ -34,9 +34,9 @@ namespace PageControlSpoolMonitor
             else if (pjlLang == SPLstrings.PJL_LANGUAGE_PCLXL || pjlLang == SPLstrings.PJL_LANGUAGE_PCL)
             {
                 // Only the second line decides between the XCPT and plain PJL layouts; a file with
-                // fewer than two lines gives null here and the Contains call throws.
+                // fewer than two lines is read as plain PJL.
                 var line = File.ReadLines(spoolFile).ElementAtOrDefault(1);
-                if (line.Contains("@PJL XCPT"))
+                if (line != null && line.Contains("@PJL XCPT"))
                 {
                     //PCLXL PJL format
                     ParseSpoolFile(SplSyntaxType.PJL_XCPT, spoolFile, 2);
