@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Dapper;
 using Newtonsoft.Json.Linq;
 using PrinterQueueWatch;
 using Xunit;
@@ -62,6 +63,29 @@ namespace PageControlSpoolMonitor.Tests
             Until(() => !File.Exists(Spool(22, ".SHD")));
             Thread.Sleep(12000);
             Assert.Equal("doc22", Repo.GetPrints().Single().DocumentName);
+        }
+
+        static void Sql(string sql)
+        {
+            using var c = Repo.SimpleDbConnection();
+            c.Open();
+            c.Execute(sql);
+        }
+
+        [Fact]
+        public void AJobThatCannotBeStoredStaysInTheQueueForTheNextStart()
+        {
+            Monitor("P1");
+            Sql("ALTER TABLE Prints RENAME TO Kept");
+            Env.WriteJob(25, "P1", PostScript);
+            Thread.Sleep(3000);
+            Assert.True(File.Exists(Spool(25, ".SHD")));
+
+            Sql("ALTER TABLE Kept RENAME TO Prints");
+            Program.CallLocalDbChangedEvent(null, "test");
+            Until(() => server.Eprc.Requests.Skip(seen).Any(r => r.Function == "spoolerReport"));
+            Assert.False(File.Exists(Spool(25, ".SHD")));
+            Until(() => Repo.GetPrints().Count == 0, 5000);
         }
 
         [Fact]

@@ -229,21 +229,24 @@ namespace PageControlSpoolMonitor
             
             // Only the "Printed" status description triggers processing. Other states are only
             // traced.
-            if (e.PrintJob.StatusDescription == "Printed" && !JobsAlreadyInProcessor.Contains(e.PrintJob))
+            lock (JobsAlreadyInProcessor)
             {
-                JobsAlreadyInProcessor.Add(e.PrintJob);
-                async void action()
+                if (e.PrintJob.StatusDescription == "Printed" && !JobsAlreadyInProcessor.Contains(e.PrintJob))
                 {
-                    await ProcessJobToDb(e.PrintJob, Pmc);
+                    JobsAlreadyInProcessor.Add(e.PrintJob);
+                    async void action()
+                    {
+                        await ProcessJobToDb(e.PrintJob, Pmc);
+                    }
+                    TaskQueue.Queue(action);
                 }
-                TaskQueue.Queue(action);
             }
         }
 
         /// <summary>
         /// Order is: store in db, delete from the queue, then report to the server. If job info is
-        /// null, nothing is stored and the job stays in the queue. If the insert fails, the job is
-        /// still deleted but not reported.
+        /// null or the insert throws, nothing is stored and the job stays in the queue. If the
+        /// insert returns no id, the job is still deleted but not reported.
         /// </summary>
         private async System.Threading.Tasks.Task ProcessJobToDb(PrintJob printJob, PrinterMonitorComponent pmc)
         {
@@ -264,7 +267,15 @@ namespace PageControlSpoolMonitor
             long DbRes = 0;
             if (p != null)
             {
-                DbRes = Repo.InsertPrint(p);
+                try
+                {
+                    DbRes = Repo.InsertPrint(p);
+                }
+                catch (Exception ex)
+                {
+                    logger.Warn("Exception while inserting print record. JobID: " + printJob.JobId + " exception: " + ex);
+                    return;
+                }
                 if (DbRes < 1)
                 {
                     logger.Warn("Error inserting print record.");
@@ -285,7 +296,7 @@ namespace PageControlSpoolMonitor
                 // Waits 10 seconds before the job leaves the list, so JobSet events that arrive
                 // late for the deleted job still find it and do not queue it again.
                 await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(10));
-                JobsAlreadyInProcessor.Remove(printJob);
+                lock (JobsAlreadyInProcessor) JobsAlreadyInProcessor.Remove(printJob);
             }
             catch (Exception ex)
             {
