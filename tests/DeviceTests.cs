@@ -27,7 +27,7 @@ namespace PageControlSpoolMonitor.Tests
             long old = Repo.InsertPrinter(new Printer { CurrentName = "Old name", WindowsDeviceId = "SWD\\PRINTENUM\\{Renamed}" });
 
             var list = DeviceMgmt.GetDevListFormEntries(true);
-            Assert.Equal(new[] { "Zeta", "Old name", "Alpha", "Beta", "Renamed" }, list.Select(e => e.devName));
+            Assert.Equal(new[] { "Zeta", "Renamed", "Alpha", "Beta" }, list.Select(e => e.devName));
             Assert.Equal((true, "S9"), (list[0].status, list[0].serviceId));
             Assert.Equal("SWD\\PRINTENUM\\{Alpha}", list[2].WmiDeviceId);
             Assert.Equal(new[] { "Beta" }, list.Where(e => e.winConnectionStatus == "Offline").Select(e => e.devName));

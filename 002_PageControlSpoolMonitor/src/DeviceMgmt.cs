@@ -46,11 +46,12 @@ namespace PageControlSpoolMonitor
                     objectCollection.Dispose();
                     return result;
                 }
+                objectCollection.Dispose();
             }
             catch (Exception ex)
             {
                 Log4NetService.Instance.GetLogger("DeviceMgmt").Error(ex);
-                objectCollection.Dispose();
+                objectCollection?.Dispose();
             }
 
             return null;
@@ -83,11 +84,12 @@ namespace PageControlSpoolMonitor
                     objectCollection.Dispose();
                     return result;
                 }
+                objectCollection.Dispose();
             }
             catch (Exception ex)
             {
                 Log4NetService.Instance.GetLogger("DeviceMgmt").Error("GetPrintersFromWmi exception. " + ex);
-                objectCollection.Dispose();
+                objectCollection?.Dispose();
             }
 
             return null;
@@ -108,7 +110,7 @@ namespace PageControlSpoolMonitor
                 Program.ToogleLock = true;
 
                 //Try to get Info from WindowsSPool
-                PrinterInformation printer = new PrinterInformation(devListFormEntry.devName, SpoolerApiConstantEnumerations.PrinterAccessRights.PRINTER_ACCESS_USE, false);
+                using PrinterInformation printer = new PrinterInformation(devListFormEntry.devName, SpoolerApiConstantEnumerations.PrinterAccessRights.PRINTER_ACCESS_USE, false);
 
                 //check if db contains this printer
                 if (devListFormEntry.devId != null)
@@ -201,7 +203,7 @@ namespace PageControlSpoolMonitor
                 }
 
                 //Try to get Info from WindowsSPool
-                PrinterInformation printer = new PrinterInformation(devListFormEntry.devName, SpoolerApiConstantEnumerations.PrinterAccessRights.PRINTER_ACCESS_USE, false);
+                using PrinterInformation printer = new PrinterInformation(devListFormEntry.devName, SpoolerApiConstantEnumerations.PrinterAccessRights.PRINTER_ACCESS_USE, false);
 
 
                 //check if db contains this printer
@@ -368,14 +370,15 @@ namespace PageControlSpoolMonitor
             //Update the stored printer names from WMI
             foreach (var printerInDb in dbPrinters)
             {
-                // The entries above were built before this rename. A renamed printer keeps its old
-                // name in this call's list and is listed a second time under its new installed
-                // name.
+                // The entries above were built before this rename, so a renamed printer's entry
+                // takes its new name here and the entry added for that installed name is dropped.
                 var printerWmiInfo = wmiPrinters is null ? null : wmiPrinters.Where(w => w.DeviceID.Equals(printerInDb.WindowsDeviceId)).FirstOrDefault();
                 if (printerWmiInfo != null && printerWmiInfo.Name != printerInDb.CurrentName)
                 {
                     printerInDb.CurrentName = printerWmiInfo.Name;
                     Repo.UpdatePrinter(printerInDb);
+                    devVisualEntrys.RemoveAll(e => e.devId == null && e.devName == printerWmiInfo.Name);
+                    devVisualEntrys.First(e => e.devId == printerInDb.Id).devName = printerWmiInfo.Name;
                 }
             }
 
