@@ -25,6 +25,7 @@ namespace PageControlSpoolMonitor
         AuthObj authO;
         PipeClient pc;
         bool RunningLock = false;
+        readonly object runningLockGate = new object();
         bool badDb = false;
         int badDbCounter = 0;
         long postBodySizeLimit = Settings.Default.postBodySizeLimit;
@@ -40,18 +41,18 @@ namespace PageControlSpoolMonitor
         }
 
         /// <summary>
-        /// Polls one pending task from the server and carries it out. RunningLock is a plain bool
-        /// checked and then set with no atomic step, so it serialises calls only when they do not
-        /// race on this check. Every return path must clear it, or later callers wait forever.
+        /// Polls one pending task from the server and carries it out. RunningLock is checked and
+        /// set under runningLockGate, so one call runs at a time. Every return path must clear it,
+        /// or later callers wait forever.
         /// </summary>
         public async Task<string> WhatsUpAskAsync(Program program, CancellationTokenSource cts)
         {
             //waiting to avoid deadlock
-            while (RunningLock)
+            while (true)
             {
+                lock (runningLockGate) { if (!RunningLock) { RunningLock = true; break; } }
                 await Task.Delay(5000);
             }
-            RunningLock = true;
             // More than 10 bad-db counts cancel the shared token, and every later call then
             // returns "CANCELED". This method never changes badDb or badDbCounter.
             if (badDbCounter > 10)
@@ -117,7 +118,7 @@ namespace PageControlSpoolMonitor
                     {
                         // If sayNegativeAsync itself throws here, the exception escapes and
                         // RunningLock is left set.
-                        logger.Info("Exception in WhatsUpper ResponseSettings:" + ex.Message.ToString() + "sayNegative resp: " + (await sayNegativeAsync(resp.taskId)).result.ToString());
+                        logger.Info("Exception in WhatsUpper ResponseSettings:" + ex.Message.ToString() + "sayNegative resp: " + (await sayNegativeAsync(resp.taskId)).result);
                     }
                 }
                 else if (resp.soapRequest == "syncDevices")
@@ -142,7 +143,7 @@ namespace PageControlSpoolMonitor
                     }
                     catch (Exception ex)
                     {
-                        logger.Info("Exception in WhatsUpper syncDevices:" + ex.Message.ToString() + "sayNegative resp: " + (await sayNegativeAsync(resp.taskId)).result.ToString());
+                        logger.Info("Exception in WhatsUpper syncDevices:" + ex.Message.ToString() + "sayNegative resp: " + (await sayNegativeAsync(resp.taskId)).result);
                     }
                 }
                 else if (resp.soapRequest == "report")
@@ -173,6 +174,11 @@ namespace PageControlSpoolMonitor
                                     logger.Warn($"Deleted prints does not match saved Prints! Problem in WhatsUpper report: sayNegative resp: {negativeResponse.result.ToString()}");
                                 }
                             }
+                            else
+                            {
+                                SayNegativeResponse negativeResponse = await sayNegativeAsync(resp.taskId);
+                                logger.Warn($"WhatsUp asked for report. Server replied with error: {repResp.result} sayNegative resp: {negativeResponse.result}");
+                            }
                         }
                         else
                         {
@@ -186,7 +192,7 @@ namespace PageControlSpoolMonitor
                     catch (Exception ex)
                     {
                         SayNegativeResponse negativeResponse = await sayNegativeAsync(resp.taskId);
-                        logger.Warn($"Exception in WhatsUpper report: {ex?.ToString()}sayNegative resp: {negativeResponse.result.ToString()}");
+                        logger.Warn($"Exception in WhatsUpper report: {ex?.ToString()}sayNegative resp: {negativeResponse.result}");
                     }
                 }
                 else if (resp.soapRequest == "log")
@@ -244,11 +250,14 @@ namespace PageControlSpoolMonitor
                                 {
                                     foreach (int elem in logResp.savedIds)
                                     {
-                                        if (IntegerkeyedFilenameList.ContainsKey(elem))
+                                        lock (IntegerkeyedFilenameList)
                                         {
-                                            // Only files listed in savedIds are deleted. The rest
-                                            // stay on disk for a later log task.
-                                            try { File.Delete(IntegerkeyedFilenameList[elem]); } catch (Exception ex) { logger.Warn("Cannot delete Log file. Exception: " + ex.Message); }
+                                            if (IntegerkeyedFilenameList.ContainsKey(elem))
+                                            {
+                                                // Only files listed in savedIds are deleted. The rest
+                                                // stay on disk for a later log task.
+                                                try { File.Delete(IntegerkeyedFilenameList[elem]); } catch (Exception ex) { logger.Warn("Cannot delete Log file. Exception: " + ex.Message); }
+                                            }
                                         }
                                     }
                                 }
@@ -366,34 +375,41 @@ namespace PageControlSpoolMonitor
                     }
                     catch (Exception ex)
                     {
-                        logger.Error($"Ex while update task: {ex}");
+                        logger.Error($"Ex while update task: {ex} sayNegative resp: {(await sayNegativeAsync(resp.taskId)).result}");
                     }
 
                 }
                 else if(resp.soapRequest == "fullDump")
                 {
                     logger.Info("WhatsUp request 'fullDump'");
-                    dynamic dump = new ExpandoObject();
-                    dump.taskId = resp.taskId;
-                    dump.password = authO;
-                    dump.macAddress = "";
-                    // The dump JSON is assembled by hand from three serialized parts, so each part
-                    // must serialize to valid JSON on its own.
-                    dump.dump = $"{{\"printers\": {JsonConvert.SerializeObject(Repo.GetPrinters())},\"prints\": {JsonConvert.SerializeObject(Repo.GetPrints())},\"settings\": {JsonConvert.SerializeObject(Properties.Settings.Default)}}}";
-                    GeneralResponse dumpResponse = await EprcAPIShared.PostEPRCGetJson<EprcAPIShared.GeneralResponse>("fullDump", dump).ConfigureAwait(false);
-                    if (dumpResponse.result == "OK")
+                    try
                     {
-                        SayRogerResponse res = await sayRogerAsync(resp.taskId);
-                        logger.Info($"WhatsUp asked for fullDump. SUCCESS");
-                        RunningLock = false;
-                        return res.result;
+                        dynamic dump = new ExpandoObject();
+                        dump.taskId = resp.taskId;
+                        dump.password = authO;
+                        dump.macAddress = "";
+                        // The dump JSON is assembled by hand from three serialized parts, so each part
+                        // must serialize to valid JSON on its own.
+                        dump.dump = $"{{\"printers\": {JsonConvert.SerializeObject(Repo.GetPrinters())},\"prints\": {JsonConvert.SerializeObject(Repo.GetPrints())},\"settings\": {JsonConvert.SerializeObject(Properties.Settings.Default)}}}";
+                        GeneralResponse dumpResponse = await EprcAPIShared.PostEPRCGetJson<EprcAPIShared.GeneralResponse>("fullDump", dump).ConfigureAwait(false);
+                        if (dumpResponse.result == "OK")
+                        {
+                            SayRogerResponse res = await sayRogerAsync(resp.taskId);
+                            logger.Info($"WhatsUp asked for fullDump. SUCCESS");
+                            RunningLock = false;
+                            return res.result;
+                        }
+                        else
+                        {
+                            SayNegativeResponse negativeResponse = await sayNegativeAsync(resp.taskId);
+                            logger.Info($"WhatsUp asked for Server replied with error: {dumpResponse.result}");
+                            RunningLock = false;
+                            return negativeResponse.result;
+                        }
                     }
-                    else
+                    catch (Exception ex)
                     {
-                        SayNegativeResponse negativeResponse = await sayNegativeAsync(resp.taskId);
-                        logger.Info($"WhatsUp asked for Server replied with error: {dumpResponse.result}");
-                        RunningLock = false;
-                        return negativeResponse.result;
+                        logger.Info("Exception in WhatsUpper 'fullDump':" + ex.Message.ToString() + "sayNegative resp: " + (await sayNegativeAsync(resp.taskId)).result);
                     }
                 }
                 // requesting controller data 
@@ -417,17 +433,18 @@ namespace PageControlSpoolMonitor
                     }
                     catch (Exception ex)
                     {
-                        logger.Info("Exception in WhatsUpper 'controllerData':" + ex.Message.ToString() + "sayNegative resp: " + (await sayNegativeAsync(resp.taskId)).result.ToString());
+                        logger.Info("Exception in WhatsUpper 'controllerData':" + ex.Message.ToString() + "sayNegative resp: " + (await sayNegativeAsync(resp.taskId)).result);
                     }
                 }
                 else //what? better say nega
                 {
                     SayNegativeResponse negativeResponse = await sayNegativeAsync(resp.taskId);
-                    logger.Warn($"Unknown task:{resp.soapRequest} sayNegative resp: {negativeResponse.result.ToString()}");
+                    logger.Warn($"Unknown task:{resp.soapRequest} sayNegative resp: {negativeResponse.result}");
                 }
             }
             // This is reached only by tasks that do not return early, such as syncSettings,
-            // syncDevices, a report with prints, log, update, controllerData and unknown tasks.
+            // syncDevices, a report with prints, log, update, a failed fullDump, controllerData and
+            // unknown tasks.
             if (resp.badresult != null)
             {
                 logger.Warn($"Extra error message in WhatsupResponse: badresult:{resp.badresult}{(resp.result != null ? " result: " + resp.result : "")}");
@@ -445,11 +462,11 @@ namespace PageControlSpoolMonitor
             try
             {
                 //waiting to avoid deadlock
-                while (RunningLock)
+                while (true)
                 {
+                    lock (runningLockGate) { if (!RunningLock) { RunningLock = true; break; } }
                     await Task.Delay(5000);
                 }
-                RunningLock = true;
                 Print spoolfileData = Repo.GetPrint(id);
                 if (spoolfileData == null)
                 {
@@ -572,7 +589,7 @@ namespace PageControlSpoolMonitor
                     continue;
                 }
                 log.priority = 1;
-                integerKeyedPaths.Add(id, elem.name);
+                lock (integerKeyedPaths) integerKeyedPaths.Add(id, elem.name);
                 logLista.Add(log);
             }
             // Restores descending name order for the list handed back to the caller.
