@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -17,7 +18,7 @@ namespace PageControlSpoolMonitor
         private Easy.Logger.Interfaces.IEasyLogger logger;
         private ILogService logService = Easy.Logger.Log4NetService.Instance;
 
-        private Dictionary<string, PiperMessage> PiperMessagePipe = new Dictionary<string, PiperMessage>();
+        private ConcurrentDictionary<string, PiperMessage> PiperMessagePipe = new ConcurrentDictionary<string, PiperMessage>();
         private Clifton.Core.Pipes.ClientPipe clientPipe;
 
         private CancellationTokenSource cts;
@@ -88,7 +89,7 @@ namespace PageControlSpoolMonitor
                 // one untouched until a waiting request removes it.
                 if (!PiperMessagePipe.ContainsKey(pmsg.Task))
                 {
-                    PiperMessagePipe.Add(pmsg.Task, pmsg);
+                    PiperMessagePipe.TryAdd(pmsg.Task, pmsg);
                 }
 
                 if (pmsg.Task == "LocalDbSaved")
@@ -162,7 +163,7 @@ namespace PageControlSpoolMonitor
         {
             // A random suffix of 0 to 999999 makes the reply key unique per request, e.g.
             // "Discover" becomes "Discover48213"; the reply must carry this same Task back.
-            pm.Task = pm.Task + new Random().Next(0, 1000_000).ToString();
+            pm.Task = pm.Task + new Random(Guid.NewGuid().GetHashCode()).Next(0, 1000_000).ToString();
             
             try
             {
@@ -184,7 +185,7 @@ namespace PageControlSpoolMonitor
                     {
                         // Removing the reply lets a later request with the same key wait for a
                         // fresh answer instead of reading this one.
-                        PiperMessagePipe.Remove(pm.Task);
+                        PiperMessagePipe.TryRemove(pm.Task, out _);
                         return retvalue;
                     }
                     else
