@@ -192,20 +192,11 @@ namespace PageControlSpoolMonitor.Tests
         [Fact]
         public async Task UpdateClientAsksWhetherTheVersionIsOld()
         {
-            // Reset returns the settings to their defaults, which the installer's config gives on Windows.
-            Settings.Default.Properties["wsdl_url"].DefaultValue = Settings.Default.wsdl_url;
-            Settings.Default.Properties["password"].DefaultValue = "@secret";
-            try
-            {
-                Assert.True((await EprcAPIShared.UpdateClientAsync(new Version(1, 9, 0))).update);
-                var current = await EprcAPIShared.UpdateClientAsync(new Version(2, 0, 0));
-                Assert.Equal(("OK", false, "2.0.0"), (current.result, current.update, current.version));
-            }
-            finally
-            {
-                Settings.Default.Properties["wsdl_url"].DefaultValue = "http://localhost:8080/api/";
-                Settings.Default.Properties["password"].DefaultValue = "";
-            }
+            // The server and password as the user saved them are the ones it asks with.
+            Settings.Default.Save();
+            Assert.True((await EprcAPIShared.UpdateClientAsync(new Version(1, 9, 0))).update);
+            var current = await EprcAPIShared.UpdateClientAsync(new Version(2, 0, 0));
+            Assert.Equal(("OK", false, "2.0.0"), (current.result, current.update, current.version));
         }
     }
 }

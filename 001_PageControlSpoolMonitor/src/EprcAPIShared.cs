@@ -104,9 +104,8 @@ namespace PageControlSpoolMonitor
             dynamic _dynamic = new ExpandoObject();
             _dynamic.password = AuthObj;
             _dynamic.version = version.ToString(3);
-            //they store these settings in global state for some inexplicable reason so lets reset and reload them to get pick
-            // up user changes.
-            Settings.Reset();
+            //they store these settings in global state for some inexplicable reason so lets reload them to pick up user
+            // changes.
             Settings.Reload();
             return await EprcAPIShared.PostEPRCGetJson<UpdateClientResponse>("clientUpdate", _dynamic).ConfigureAwait(false);
         }
