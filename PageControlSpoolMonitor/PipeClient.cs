@@ -150,7 +150,7 @@ namespace PageControlSpoolMonitor
         public string PipeName { get; set; }
 
         /// <summary>
-        /// Raw write with no reply tracking; use SendMessageGetAnswerAsnyc when an answer is
+        /// Raw write with no reply tracking; use SendMessageGetAnswerAsync when an answer is
         /// needed.
         /// </summary>
         public async Task SendMessage(string Message)
@@ -159,7 +159,7 @@ namespace PageControlSpoolMonitor
             await clientPipe.WriteString(Message).ConfigureAwait(false);
         }
 
-        public async Task<PiperMessage> SendMessageGetAnswerAsnyc(PiperMessage pm, int TimeOutSeconds)
+        public async Task<PiperMessage> SendMessageGetAnswerAsync(PiperMessage pm, int TimeOutSeconds)
         {
             // A random suffix of 0 to 999999 makes the reply key unique per request, e.g.
             // "Discover" becomes "Discover48213"; the reply must carry this same Task back.

@@ -108,11 +108,11 @@ namespace PageControlSpoolMonitor.Tests
                 if (asked?.Data == "printers")
                     updater.WriteString(JsonConvert.SerializeObject(new PiperMessage { Task = asked.Task, Result = "OK", Data = "2 printers" }));
             };
-            var answer = await client.SendMessageGetAnswerAsnyc(new PiperMessage { Task = "Discover", Data = "printers" }, 5);
+            var answer = await client.SendMessageGetAnswerAsync(new PiperMessage { Task = "Discover", Data = "printers" }, 5);
             Assert.Equal(("OK", "2 printers"), (answer.Result, answer.Data));
             Assert.StartsWith("Discover", answer.Task);
 
-            var none = await client.SendMessageGetAnswerAsnyc(new PiperMessage { Task = "Discover", Data = "nothing" }, 1);
+            var none = await client.SendMessageGetAnswerAsync(new PiperMessage { Task = "Discover", Data = "nothing" }, 1);
             Assert.Equal("timeout", none.Result);
         }
     }
