@@ -19,18 +19,18 @@ namespace PageControlSpoolMonitor
     public class AuthObj
     {
         private readonly ILogService logService;
-        private readonly IEasyLogger loggeR;
+        private readonly IEasyLogger logger;
 
         public AuthObj()
         {
             Settings = Properties.Settings.Default;
             this.logService = Log4NetService.Instance;
-            this.loggeR = this.logService.GetLogger("BravilorAPIShared.AuthObj");
+            this.logger = this.logService.GetLogger("BravilorAPIShared.AuthObj");
             // Null when GetStartID fails before any branch assigns an ID. In that case the debug
             // line below is skipped.
             identifier = GetStartID();
             if (identifier != null)
-                this.loggeR.Debug("StartID updated: " + procid + " place:" + Settings.place + " ip:" + Settings.controllerIp + " mac:" + Settings.controllerMac);
+                this.logger.Debug("StartID updated: " + procid + " place:" + Settings.place + " ip:" + Settings.controllerIp + " mac:" + Settings.controllerMac);
         }
 
         private Properties.Settings Settings { get; }
@@ -55,7 +55,7 @@ namespace PageControlSpoolMonitor
                     //Case 1 New GUID has to be generated
                     NetworkCard = GetTheFastestNetworkCard(networkCards, "virtual", "bluetooth", "loopback", "microsoft", "tap-windows");
                     Settings.StartId = Guid.NewGuid().ToString() + "-p";
-                    loggeR.Info("Generating new StardId - " + Settings.StartId);
+                    logger.Info("Generating new StardId - " + Settings.StartId);
                 }
                 if (Settings.StartId.Length == 32)
                 {
@@ -121,7 +121,7 @@ namespace PageControlSpoolMonitor
             }
             catch (Exception e)
             {
-                loggeR.Warn("There was an error getting StartID: " + e);
+                logger.Warn("There was an error getting StartID: " + e);
                 return StartID == null ? null : StartID;
             }
         }
