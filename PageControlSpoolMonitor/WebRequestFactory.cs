@@ -53,13 +53,13 @@ namespace PageControlSpoolMonitor
             },
             { 2, async () =>
                 {
-                    WebProxy googProxy = new WebProxy(Settings.Proxy2Address);
+                    WebProxy webProxy = new WebProxy(Settings.Proxy2Address);
                     if(!Settings.Proxy2Credentials && Settings.Proxy2Username != "" )
                     {
-                        try { googProxy.Credentials = new NetworkCredential(Crypto.DecryptStringAES(Settings.Proxy2Username, "CHANGE_ME_PROXY_KEY"), (Settings.Proxy2Password != "" ? Crypto.DecryptStringAES(Settings.Proxy2Password, "CHANGE_ME_PROXY_KEY") : "")); }
+                        try { webProxy.Credentials = new NetworkCredential(Crypto.DecryptStringAES(Settings.Proxy2Username, "CHANGE_ME_PROXY_KEY"), (Settings.Proxy2Password != "" ? Crypto.DecryptStringAES(Settings.Proxy2Password, "CHANGE_ME_PROXY_KEY") : "")); }
                         catch (Exception e) { logger.Error("Trying to use proxy mode 2. Exception while loading credentials. Exception: " + e ); throw new Exception("NOCRED2"); }
                     }
-                    ClientHandler = new HttpClientHandler { Proxy = googProxy };
+                    ClientHandler = new HttpClientHandler { Proxy = webProxy };
                     Client = new HttpClient(ClientHandler) { Timeout = TimeSpan.FromMinutes(4) };
                     (await Client.GetAsync(Settings.wsdl_url).ConfigureAwait(false)).EnsureSuccessStatusCode();
                     return "OK";
@@ -78,13 +78,13 @@ namespace PageControlSpoolMonitor
                 // strategy 3: proxy1 from Settings, else IE proxy, with proxy1 credentials from Settings
                 () => { string proxyString = Settings.Proxy1Address.Length > 3 && Settings.Proxy1Address != Settings.wsdl_url ?  Settings.Proxy1Address : null;
                     proxyString = proxyString ?? GetIeProxy();
-                    WebProxy googProxy = new WebProxy(proxyString);
+                    WebProxy webProxy = new WebProxy(proxyString);
                     if(Settings.Proxy1Username != "" )
                     {
-                        try { googProxy.Credentials = new NetworkCredential(Crypto.DecryptStringAES(Settings.Proxy1Username, "CHANGE_ME_PROXY_KEY"), (Settings.Proxy1Password != "" ? Crypto.DecryptStringAES(Settings.Proxy1Password, "CHANGE_ME_PROXY_KEY") : "")); }
+                        try { webProxy.Credentials = new NetworkCredential(Crypto.DecryptStringAES(Settings.Proxy1Username, "CHANGE_ME_PROXY_KEY"), (Settings.Proxy1Password != "" ? Crypto.DecryptStringAES(Settings.Proxy1Password, "CHANGE_ME_PROXY_KEY") : "")); }
                         catch (Exception e) { logger.Error("Trying to use proxy mode 1. Exception while loading credentials from Settings. Exception: " + e ); throw new Exception("NOCRED1"); }
                     }
-                    return new HttpClientHandler { Proxy = googProxy };
+                    return new HttpClientHandler { Proxy = webProxy };
                 }
             };
 
