@@ -76,43 +76,43 @@ namespace PageControlSpoolMonitor
 
         public static async Task<WhatsUpResponse> whatsUpAsync()
         {
-            dynamic _dynamic = new ExpandoObject();
-            _dynamic.password = EprcAPIShared.AuthObj;
-            return await EprcAPIShared.PostEPRCGetJson<WhatsUpResponse>("whatsUp", _dynamic).ConfigureAwait(false);
+            dynamic body = new ExpandoObject();
+            body.password = EprcAPIShared.AuthObj;
+            return await EprcAPIShared.PostEPRCGetJson<WhatsUpResponse>("whatsUp", body).ConfigureAwait(false);
         }
 
         public static async Task<ToogleSpoolsResponse> toggleSpoolsAsync()
         {
-            dynamic _dynamic = new ExpandoObject();
-            _dynamic.password = EprcAPIShared.AuthObj;
-            _dynamic.spools = Repo.GetPrinters();
-            return await EprcAPIShared.PostEPRCGetJson<ToogleSpoolsResponse>("toggleSpools", _dynamic).ConfigureAwait(false);
+            dynamic body = new ExpandoObject();
+            body.password = EprcAPIShared.AuthObj;
+            body.spools = Repo.GetPrinters();
+            return await EprcAPIShared.PostEPRCGetJson<ToogleSpoolsResponse>("toggleSpools", body).ConfigureAwait(false);
         }
 
         public static async Task<ReportResponse> spoolerReportAsync(List<Print> prints)
         {
-            dynamic _dynamic = new ExpandoObject();
-            _dynamic.password = EprcAPIShared.AuthObj;
-            _dynamic.prints = prints;
-            return await EprcAPIShared.PostEPRCGetJson<ReportResponse>("spoolerReport", _dynamic).ConfigureAwait(false);
+            dynamic body = new ExpandoObject();
+            body.password = EprcAPIShared.AuthObj;
+            body.prints = prints;
+            return await EprcAPIShared.PostEPRCGetJson<ReportResponse>("spoolerReport", body).ConfigureAwait(false);
         }
 
         public static async Task<EprcAPIShared.GeneralResponse> notificationFromControllerAsync(string message)
         {
-            dynamic _dynamic = new ExpandoObject();
-            _dynamic.password = EprcAPIShared.AuthObj;
-            _dynamic.message = message;
-            return await EprcAPIShared.PostEPRCGetJson<EprcAPIShared.GeneralResponse>("notificationFromController", _dynamic).ConfigureAwait(false);
+            dynamic body = new ExpandoObject();
+            body.password = EprcAPIShared.AuthObj;
+            body.message = message;
+            return await EprcAPIShared.PostEPRCGetJson<EprcAPIShared.GeneralResponse>("notificationFromController", body).ConfigureAwait(false);
         }
 
         public static async Task<EprcAPIShared.GeneralResponse> controllerDataAsync()
         {
-            dynamic _dynamic = new ExpandoObject();
-            _dynamic.password = EprcAPIShared.AuthObj;
-            _dynamic.place = Settings.place;
-            _dynamic.controllerIp = Settings.controllerIp;
-            _dynamic.controllerMac = Settings.controllerMac;
-            return await EprcAPIShared.PostEPRCGetJson<EprcAPIShared.GeneralResponse>("controllerData", _dynamic).ConfigureAwait(false);
+            dynamic body = new ExpandoObject();
+            body.password = EprcAPIShared.AuthObj;
+            body.place = Settings.place;
+            body.controllerIp = Settings.controllerIp;
+            body.controllerMac = Settings.controllerMac;
+            return await EprcAPIShared.PostEPRCGetJson<EprcAPIShared.GeneralResponse>("controllerData", body).ConfigureAwait(false);
         }
     }
 }

@@ -85,29 +85,29 @@ namespace PageControlSpoolMonitor
         {
             // The password field carries the shared AuthObj itself, which is serialized with the
             // request, not just its password string.
-            dynamic _dynamic = new ExpandoObject();
-            _dynamic.password = AuthObj;
-            _dynamic.taskId = taskId;
-            return await EprcAPIShared.PostEPRCGetJson<SayRogerResponse>("sayRoger", _dynamic).ConfigureAwait(false);
+            dynamic body = new ExpandoObject();
+            body.password = AuthObj;
+            body.taskId = taskId;
+            return await EprcAPIShared.PostEPRCGetJson<SayRogerResponse>("sayRoger", body).ConfigureAwait(false);
         }
 
         public static async Task<SayNegativeResponse> sayNegativeAsync(string taskId)
         {
-            dynamic _dynamic = new ExpandoObject();
-            _dynamic.password = AuthObj;
-            _dynamic.taskId = taskId;
-            return await EprcAPIShared.PostEPRCGetJson<SayNegativeResponse>("sayNegative", _dynamic).ConfigureAwait(false);
+            dynamic body = new ExpandoObject();
+            body.password = AuthObj;
+            body.taskId = taskId;
+            return await EprcAPIShared.PostEPRCGetJson<SayNegativeResponse>("sayNegative", body).ConfigureAwait(false);
         }
 
         public static async Task<UpdateClientResponse> UpdateClientAsync(Version version)
         {
-            dynamic _dynamic = new ExpandoObject();
-            _dynamic.password = AuthObj;
-            _dynamic.version = version.ToString(3);
+            dynamic body = new ExpandoObject();
+            body.password = AuthObj;
+            body.version = version.ToString(3);
             //they store these settings in global state for some inexplicable reason so lets reload them to pick up user
             // changes.
             Settings.Reload();
-            return await EprcAPIShared.PostEPRCGetJson<UpdateClientResponse>("clientUpdate", _dynamic).ConfigureAwait(false);
+            return await EprcAPIShared.PostEPRCGetJson<UpdateClientResponse>("clientUpdate", body).ConfigureAwait(false);
         }
 
         public static async Task<TEprcAPIResponseType> PostEPRCGetJson<TEprcAPIResponseType>(string eprcFunction, object content, bool testingProxy = false)
