@@ -18,7 +18,7 @@ namespace PageControlSpoolMonitor
         private Easy.Logger.Interfaces.IEasyLogger logger;
         private ILogService logService = Easy.Logger.Log4NetService.Instance;
 
-        private ConcurrentDictionary<string, PiperMessage> PiperMessagePipe = new ConcurrentDictionary<string, PiperMessage>();
+        private ConcurrentDictionary<string, PiperMessage> receivedMessages = new ConcurrentDictionary<string, PiperMessage>();
         private Clifton.Core.Pipes.ClientPipe clientPipe;
 
         private CancellationTokenSource cts;
@@ -87,9 +87,9 @@ namespace PageControlSpoolMonitor
                     });
                 // Only the first message per Task key is kept; a duplicate key leaves the stored
                 // one untouched until a waiting request removes it.
-                if (!PiperMessagePipe.ContainsKey(pmsg.Task))
+                if (!receivedMessages.ContainsKey(pmsg.Task))
                 {
-                    PiperMessagePipe.TryAdd(pmsg.Task, pmsg);
+                    receivedMessages.TryAdd(pmsg.Task, pmsg);
                 }
 
                 if (pmsg.Task == "LocalDbSaved")
@@ -178,14 +178,14 @@ namespace PageControlSpoolMonitor
             // negative value skips waiting and returns timeout at once.
             while (TimeOutSeconds>=0)
             {
-                if (PiperMessagePipe.ContainsKey(pm.Task))
+                if (receivedMessages.ContainsKey(pm.Task))
                 {
                     PiperMessage retvalue = null;
-                    if (PiperMessagePipe.TryGetValue(pm.Task, out retvalue))
+                    if (receivedMessages.TryGetValue(pm.Task, out retvalue))
                     {
                         // Removing the reply lets a later request with the same key wait for a
                         // fresh answer instead of reading this one.
-                        PiperMessagePipe.TryRemove(pm.Task, out _);
+                        receivedMessages.TryRemove(pm.Task, out _);
                         return retvalue;
                     }
                     else
