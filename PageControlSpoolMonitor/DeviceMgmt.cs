@@ -328,7 +328,7 @@ namespace PageControlSpoolMonitor
         /// </summary>
         public static List<devListFormEntry> GetDevListFormEntries(bool withWinStatus = false)
         {
-            List<devListFormEntry> devVisualEntrys = new List<devListFormEntry>();
+            List<devListFormEntry> devListFormEntries = new List<devListFormEntry>();
 
             //Get InstalledPrinters on Secondary Side - will give names
             PrintServer server = new PrintServer();
@@ -342,7 +342,7 @@ namespace PageControlSpoolMonitor
 
 
             //add items from database printers first
-            devVisualEntrys = dbPrinters
+            devListFormEntries = dbPrinters
                 .Select(s => new devListFormEntry()
                 {
                     devId = s.Id,
@@ -358,12 +358,12 @@ namespace PageControlSpoolMonitor
             foreach (var item in installedPrinters)
             {
                 // Matches by exact, case-sensitive name.
-                if (!devVisualEntrys.Where(w => w.devName.Equals(item.PrinterName)).Any())
+                if (!devListFormEntries.Where(w => w.devName.Equals(item.PrinterName)).Any())
                 {
                     // wmiPrinters is null when WMI found nothing or failed. The entry then has a
                     // null WmiDeviceId.
                     var printerWmiInfo = wmiPrinters is null ? null : wmiPrinters.Where(w => w.Name.Equals(item.PrinterName)).FirstOrDefault();
-                    devVisualEntrys.Add(new devListFormEntry { devName = item.PrinterName, status = false, statusInt = 0, WmiDeviceId = printerWmiInfo?.DeviceID });
+                    devListFormEntries.Add(new devListFormEntry { devName = item.PrinterName, status = false, statusInt = 0, WmiDeviceId = printerWmiInfo?.DeviceID });
                 }
             }
 
@@ -377,8 +377,8 @@ namespace PageControlSpoolMonitor
                 {
                     printerInDb.CurrentName = printerWmiInfo.Name;
                     Repo.UpdatePrinter(printerInDb);
-                    devVisualEntrys.RemoveAll(e => e.devId == null && e.devName == printerWmiInfo.Name);
-                    devVisualEntrys.First(e => e.devId == printerInDb.Id).devName = printerWmiInfo.Name;
+                    devListFormEntries.RemoveAll(e => e.devId == null && e.devName == printerWmiInfo.Name);
+                    devListFormEntries.First(e => e.devId == printerInDb.Id).devName = printerWmiInfo.Name;
                 }
             }
 
@@ -391,16 +391,16 @@ namespace PageControlSpoolMonitor
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select Name From Win32_Printer WHERE WorkOffline = true"))
                 {
                     ManagementObjectCollection coll = searcher.Get();
-                    foreach (ManagementObject properties in coll)
+                    foreach (ManagementObject queryObj in coll)
                     {
-                        string name = (string)properties.GetPropertyValue("Name");
-                        (from p in devVisualEntrys where p.devName.Equals(name) select p).First().winConnectionStatus = "Offline";
+                        string name = (string)queryObj.GetPropertyValue("Name");
+                        (from p in devListFormEntries where p.devName.Equals(name) select p).First().winConnectionStatus = "Offline";
                     }
                     coll.Dispose();
                 }
             }
 
-            return devVisualEntrys;
+            return devListFormEntries;
         }
 
     }

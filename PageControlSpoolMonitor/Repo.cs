@@ -320,13 +320,13 @@ namespace PageControlSpoolMonitor
 
         }
 
-        public static bool UpdatePrint(Print pil)
+        public static bool UpdatePrint(Print print)
         {
 
             using (SQLiteConnection connection = SimpleDbConnection())
             {
                 connection.Open();
-                return connection.Update<Print>(pil);
+                return connection.Update<Print>(print);
             }
         }
 

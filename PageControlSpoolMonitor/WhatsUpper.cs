@@ -169,7 +169,7 @@ namespace PageControlSpoolMonitor
                                 }
                                 else
                                 {
-                                    var toggleSpoolsResponse = await notificationFromControllerAsync("Problem in Whatsupper spoolsReport: Deleted prints does not match saved Prints!");
+                                    await notificationFromControllerAsync("Problem in Whatsupper spoolsReport: Deleted prints does not match saved Prints!");
                                     SayNegativeResponse negativeResponse = await sayNegativeAsync(resp.taskId);
                                     logger.Warn($"Deleted prints does not match saved Prints! Problem in WhatsUpper report: sayNegative resp: {negativeResponse.result.ToString()}");
                                 }
@@ -215,7 +215,7 @@ namespace PageControlSpoolMonitor
                         await Task.Delay(2000);
 
                         //temporary DTO object - file names with the ID as the key
-                        Dictionary<int, string> IntegerkeyedFilenameList;
+                        Dictionary<int, string> integerKeyedPaths;
 
                         //bad apple flag
                         bool BadApple = false;
@@ -250,13 +250,13 @@ namespace PageControlSpoolMonitor
                                 {
                                     foreach (int elem in logResp.savedIds)
                                     {
-                                        lock (IntegerkeyedFilenameList)
+                                        lock (integerKeyedPaths)
                                         {
-                                            if (IntegerkeyedFilenameList.ContainsKey(elem))
+                                            if (integerKeyedPaths.ContainsKey(elem))
                                             {
                                                 // Only files listed in savedIds are deleted. The rest
                                                 // stay on disk for a later log task.
-                                                try { File.Delete(IntegerkeyedFilenameList[elem]); } catch (Exception ex) { logger.Warn("Cannot delete Log file. Exception: " + ex.Message); }
+                                                try { File.Delete(integerKeyedPaths[elem]); } catch (Exception ex) { logger.Warn("Cannot delete Log file. Exception: " + ex.Message); }
                                             }
                                         }
                                     }
@@ -272,7 +272,7 @@ namespace PageControlSpoolMonitor
 
                         // Created before the handler starts, because the local function reads this
                         // variable and the C# compiler requires it to be assigned before then.
-                        IntegerkeyedFilenameList = new Dictionary<int, string>();
+                        integerKeyedPaths = new Dictionary<int, string>();
                         Task responseTask = Task.Run(ResponseHandler); //starting the response handler
 
                         //send the rolled log files...
@@ -295,9 +295,9 @@ namespace PageControlSpoolMonitor
                                 postBodySizeLimit = 800000;
                             }
                             List<Log> logLista = new List<Log>();
-                            logLista.AddRange(ProcessLogDirectory(targetDirectory, ref id, ref IntegerkeyedFilenameList));
-                            logLista.AddRange(ProcessLogDirectory(serviceDir, ref id, ref IntegerkeyedFilenameList));
-                            logLista.AddRange(ProcessLogDirectory(UIDirectory, ref id, ref IntegerkeyedFilenameList));
+                            logLista.AddRange(ProcessLogDirectory(targetDirectory, ref id, ref integerKeyedPaths));
+                            logLista.AddRange(ProcessLogDirectory(serviceDir, ref id, ref integerKeyedPaths));
+                            logLista.AddRange(ProcessLogDirectory(UIDirectory, ref id, ref integerKeyedPaths));
                             //nothing left to send
                             if (logLista.Count < 1)
                             {
@@ -339,12 +339,12 @@ namespace PageControlSpoolMonitor
                     {
                         // If the log task itself throws, the exception text is sent as a single
                         // log entry with id 1. The task is then answered negatively.
-                        dynamic errorResponse = new ExpandoObject();
-                        errorResponse.password = authO;
-                        errorResponse.taskId = resp.taskId;
+                        dynamic errorLogBody = new ExpandoObject();
+                        errorLogBody.password = authO;
+                        errorLogBody.taskId = resp.taskId;
                         Log[] errlog = new Log[] { new Log { id = 1, logDate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), logType = 0, macAddress = "", priority = 1, message = ex.ToString() } };
-                        errorResponse.logs = errlog;
-                        LogResponse logResponse = await EprcAPIShared.PostEPRCGetJson<LogResponse>("log", errorResponse).ConfigureAwait(false);
+                        errorLogBody.logs = errlog;
+                        await EprcAPIShared.PostEPRCGetJson<LogResponse>("log", errorLogBody).ConfigureAwait(false);
                         SayNegativeResponse negativeResponse = await sayNegativeAsync(resp.taskId);
                         logger.Info($"Exception in WhatsUpper 'Log':{ex.Message.ToString()}sayNegative resp: {negativeResponse.result}");
                     }

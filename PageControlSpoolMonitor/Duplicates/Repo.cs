@@ -272,12 +272,12 @@ namespace PageControlSpoolMonitor
                 return printID;
             }
         }
-        public static bool UpdatePrint(Print pil)
+        public static bool UpdatePrint(Print print)
         {
             using (var connection = SimpleDbConnection())
             {
                 connection.Open();
-                var isUpdated = connection.Update(pil);
+                var isUpdated = connection.Update(print);
                 return isUpdated;
             }
         }
