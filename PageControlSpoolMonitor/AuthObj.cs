@@ -122,7 +122,7 @@ namespace PageControlSpoolMonitor
             catch (Exception e)
             {
                 logger.Warn("There was an error getting StartID: " + e);
-                return StartID == null ? null : StartID;
+                return StartID;
             }
         }
 

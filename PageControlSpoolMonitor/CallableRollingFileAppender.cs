@@ -15,7 +15,7 @@ namespace PageControlSpoolMonitor
         {
             // Every instance subscribes and never unsubscribes, so the static event keeps the
             // appender reachable.
-            Program.RollEvent += new EventHandler(Roll);
+            Program.RollEvent += Roll;
         }
         public void Roll(Object sender, EventArgs e)
         {

@@ -233,7 +233,7 @@ namespace PageControlSpoolMonitor
                     });
                 }
 
-                logger.Info("Printer status updated: " + devListFormEntry.devName + " " + monitored.ToString());
+                logger.Info("Printer status updated: " + devListFormEntry.devName + " " + monitored);
                 //Trigger a FromServer request
                 var triggerResult = await EprcAPI.toggleSpoolsAsync();
 
@@ -314,7 +314,7 @@ namespace PageControlSpoolMonitor
             {
                 logger.Warn($"{e.Message}");
                 p?.Dispose();
-                return false; ;
+                return false;
             }
 
             p.Dispose();

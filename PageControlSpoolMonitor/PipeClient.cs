@@ -163,7 +163,7 @@ namespace PageControlSpoolMonitor
         {
             // A random suffix of 0 to 999999 makes the reply key unique per request, e.g.
             // "Discover" becomes "Discover48213"; the reply must carry this same Task back.
-            pm.Task = pm.Task + new Random(Guid.NewGuid().GetHashCode()).Next(0, 1000_000).ToString();
+            pm.Task = pm.Task + new Random(Guid.NewGuid().GetHashCode()).Next(0, 1000_000);
             
             try
             {
@@ -172,7 +172,7 @@ namespace PageControlSpoolMonitor
             catch(Exception ex)
             {
                 logger.Warn("Exception while sending pipe message from UI. MEssage:" + ex.Message);
-                return new PiperMessage() { Result = "exception", Data = "A Spool Monitor felhasználói felülete nem tudott csatlakozni a háttérben futó Spool Monitor Windows Service-hez! Ellenőrizze a Windows beállításokban, hogy fut e a szolgáltatás. Próbálja meg leállítani és újraindítani a Page Control felhasználói felületét. (Zárja be az értesítési területen)"}; ;
+                return new PiperMessage() { Result = "exception", Data = "A Spool Monitor felhasználói felülete nem tudott csatlakozni a háttérben futó Spool Monitor Windows Service-hez! Ellenőrizze a Windows beállításokban, hogy fut e a szolgáltatás. Próbálja meg leállítani és újraindítani a Page Control felhasználói felületét. (Zárja be az értesítési területen)"};
             }
             // Polls once a second, so a timeout of N gives N+1 checks and waits about N seconds; a
             // negative value skips waiting and returns timeout at once.
@@ -190,7 +190,7 @@ namespace PageControlSpoolMonitor
                     }
                     else
                     {
-                        return new PiperMessage() { Result = "error", Data = "Hiba történt!" }; ;
+                        return new PiperMessage() { Result = "error", Data = "Hiba történt!" };
                     }
 
                 }

@@ -80,7 +80,7 @@ namespace PageControlSpoolMonitor
         {
             ui = new Control();
             ui.CreateControl();
-            IntPtr handle = ui.Handle;
+            _ = ui.Handle;
 
             pipeServer = new PipeServer(SpoolMonitorPipeName);
             wa = new WhatsUpper(new PipeClient(UpdaterPipeName));
@@ -101,7 +101,7 @@ namespace PageControlSpoolMonitor
             };
             notifyIcon1.DoubleClick += (s, e) => ShowDevList();
 
-            var loop = WhatsUpLoopAsync();
+            _ = WhatsUpLoopAsync();
         }
 
         private void OnUiThread(Action action)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using PageControlSpoolMonitor;
 
 namespace PageControlSpoolMonitor
 {
@@ -213,7 +212,7 @@ namespace PageControlSpoolMonitor
             }
             else if (item.Contains("@PJL XJAUSERNAME = \""))
             {
-                User = item.Replace("@PJL XJAUSERNAME = \"", "").Replace("\"", ""); ;
+                User = item.Replace("@PJL XJAUSERNAME = \"", "").Replace("\"", "");
                 return true;
             }
             return false;

@@ -8,7 +8,6 @@ using System.Linq;
 using System.IO;
 using Dapper.Contrib.Extensions;
 using PrinterQueueWatch;
-using PageControlSpoolMonitor;
 
 
 

@@ -57,7 +57,7 @@ namespace PageControlSpoolMonitor
                         if (!DeviceMgmt.ToogleKeepPrintedDocuments(printer.PrinterName, true))
                         {
                             throw new Exception("Was not able to enable KeepPrintedDocuments");
-                        };
+                        }
                     }
                 }
                 catch(Exception ex)
@@ -114,7 +114,7 @@ namespace PageControlSpoolMonitor
                 }
             }
 
-            Pmc.JobSet += (s, e) => { Pmc_JobWritten(s, e); };
+            Pmc.JobSet += Pmc_JobWritten;
             Pmc.PrinterInformationChanged += Pmc_PrinterInformationChanged;
         }
 

@@ -20,7 +20,7 @@ namespace PageControlSpoolMonitor
         // Abstracting away Log4Net
         private static readonly ILogService logService = Log4NetService.Instance;
         private static readonly IEasyLogger logger = logService.GetLogger("WebRequestFactory");
-        private static readonly PageControlSpoolMonitor.Properties.Settings Settings = Settings = PageControlSpoolMonitor.Properties.Settings.Default;
+        private static readonly PageControlSpoolMonitor.Properties.Settings Settings = PageControlSpoolMonitor.Properties.Settings.Default;
 
         private static bool ProxySuccess = false;
         private static byte prevProxyMode = 0;

@@ -118,7 +118,7 @@ namespace PageControlSpoolMonitor
                     {
                         // If sayNegativeAsync itself throws here, the exception escapes and
                         // RunningLock is left set.
-                        logger.Info("Exception in WhatsUpper ResponseSettings:" + ex.Message.ToString() + "sayNegative resp: " + (await sayNegativeAsync(resp.taskId)).result);
+                        logger.Info("Exception in WhatsUpper ResponseSettings:" + ex.Message + "sayNegative resp: " + (await sayNegativeAsync(resp.taskId)).result);
                     }
                 }
                 else if (resp.soapRequest == "syncDevices")
@@ -143,7 +143,7 @@ namespace PageControlSpoolMonitor
                     }
                     catch (Exception ex)
                     {
-                        logger.Info("Exception in WhatsUpper syncDevices:" + ex.Message.ToString() + "sayNegative resp: " + (await sayNegativeAsync(resp.taskId)).result);
+                        logger.Info("Exception in WhatsUpper syncDevices:" + ex.Message + "sayNegative resp: " + (await sayNegativeAsync(resp.taskId)).result);
                     }
                 }
                 else if (resp.soapRequest == "report")
@@ -158,14 +158,14 @@ namespace PageControlSpoolMonitor
                             if (repResp.result == "OK")
                             {
                                 int cnt = Repo.DeletePrints(repResp.savedIds);
-                                logger.Debug($"{cnt.ToString()} records deleted from reports");
+                                logger.Debug($"{cnt} records deleted from reports");
                                 // A mismatch between deleted and saved ids sends a notification
                                 // and a negative answer. Prints that were not deleted will be sent
                                 // again.
                                 if (cnt == repResp.savedIds.Count)
                                 {
                                     var sayRogerResponse = await sayRogerAsync(resp.taskId);
-                                    logger.Info($"WhatsUp asked for report. sent: {cnt.ToString()} SayRoger: " + sayRogerResponse.result.ToString());
+                                    logger.Info($"WhatsUp asked for report. sent: {cnt} SayRoger: " + sayRogerResponse.result.ToString());
                                 }
                                 else
                                 {
@@ -192,7 +192,7 @@ namespace PageControlSpoolMonitor
                     catch (Exception ex)
                     {
                         SayNegativeResponse negativeResponse = await sayNegativeAsync(resp.taskId);
-                        logger.Warn($"Exception in WhatsUpper report: {ex?.ToString()}sayNegative resp: {negativeResponse.result}");
+                        logger.Warn($"Exception in WhatsUpper report: {ex}sayNegative resp: {negativeResponse.result}");
                     }
                 }
                 else if (resp.soapRequest == "log")
@@ -245,7 +245,7 @@ namespace PageControlSpoolMonitor
                             while (await WebrequestTaskBlock.OutputAvailableAsync())
                             {
                                 LogResponse logResp = WebrequestTaskBlock.Receive();
-                                logger.Debug($"LogResponse was: {logResp.result}{(logResp.savedIds != null ? " saved: " + logResp.savedIds.Count.ToString() : "")}");
+                                logger.Debug($"LogResponse was: {logResp.result}{(logResp.savedIds != null ? " saved: " + logResp.savedIds.Count : "")}");
                                 if (logResp.savedIds != null && logResp.savedIds.Count > 0)
                                 {
                                     foreach (int elem in logResp.savedIds)
@@ -346,7 +346,7 @@ namespace PageControlSpoolMonitor
                         errorLogBody.logs = errlog;
                         await EprcAPIShared.PostEPRCGetJson<LogResponse>("log", errorLogBody).ConfigureAwait(false);
                         SayNegativeResponse negativeResponse = await sayNegativeAsync(resp.taskId);
-                        logger.Info($"Exception in WhatsUpper 'Log':{ex.Message.ToString()}sayNegative resp: {negativeResponse.result}");
+                        logger.Info($"Exception in WhatsUpper 'Log':{ex.Message}sayNegative resp: {negativeResponse.result}");
                     }
                 }
                 else if (resp.soapRequest == "update")
@@ -409,7 +409,7 @@ namespace PageControlSpoolMonitor
                     }
                     catch (Exception ex)
                     {
-                        logger.Info("Exception in WhatsUpper 'fullDump':" + ex.Message.ToString() + "sayNegative resp: " + (await sayNegativeAsync(resp.taskId)).result);
+                        logger.Info("Exception in WhatsUpper 'fullDump':" + ex.Message + "sayNegative resp: " + (await sayNegativeAsync(resp.taskId)).result);
                     }
                 }
                 // requesting controller data 
@@ -433,7 +433,7 @@ namespace PageControlSpoolMonitor
                     }
                     catch (Exception ex)
                     {
-                        logger.Info("Exception in WhatsUpper 'controllerData':" + ex.Message.ToString() + "sayNegative resp: " + (await sayNegativeAsync(resp.taskId)).result);
+                        logger.Info("Exception in WhatsUpper 'controllerData':" + ex.Message + "sayNegative resp: " + (await sayNegativeAsync(resp.taskId)).result);
                     }
                 }
                 else //what? better say nega
@@ -483,10 +483,10 @@ namespace PageControlSpoolMonitor
                     if (repResp.result == "OK")
                     {
                         int cnt = Repo.DeletePrints(repResp.savedIds);
-                        logger.Debug($"{cnt.ToString()} record deleted from reports");
+                        logger.Debug($"{cnt} record deleted from reports");
                         if (cnt == repResp.savedIds.Count)
                         {
-                            logger.Info($"ClientInducedReport. sent: {cnt.ToString()}");
+                            logger.Info($"ClientInducedReport. sent: {cnt}");
                         }
                         else
                         {
@@ -530,7 +530,7 @@ namespace PageControlSpoolMonitor
             // containing "service" or "UI" falls through to RemoveAt(0).
             if (!targetDirectory.Contains("service") && !targetDirectory.Contains("UI"))
             {
-                fnameRemove = ((FileAppender)log4net.LogManager.GetRepository().GetAppenders().OfType<CallableRollingFileAppender>().FirstOrDefault()).File;
+                fnameRemove = log4net.LogManager.GetRepository().GetAppenders().OfType<CallableRollingFileAppender>().FirstOrDefault().File;
             }
 
             if (fnameRemove != null)

@@ -1,4 +1,3 @@
-using PageControlSpoolMonitor;
 using System.Windows.Forms;
 using Dapper;
 using Dapper.Contrib.Extensions;
