@@ -1,13 +1,10 @@
 namespace PageControlSpoolMonitor
 {
     using System;
-    using System.IO;
     using System.Linq;
     using System.Net;
     using System.Net.NetworkInformation;
     using System.Text;
-    using System.Windows.Forms;
-    using PrinterQueueWatch;
     using Easy.Logger;
     using Easy.Logger.Interfaces;
     using System.Security.Cryptography;

@@ -2,8 +2,6 @@ namespace PageControlSpoolMonitor
 {
     using System;
     using log4net.Appender;
-    using log4net.Core;
-    using log4net.Util;
 
     /// <summary>
     /// Lets the program force a log rollover: Program.RollEvent sets a flag, and the rollover

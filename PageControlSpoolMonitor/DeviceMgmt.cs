@@ -7,7 +7,6 @@ using System.Linq;
 using System.Management;
 using System.Runtime.ExceptionServices;
 using System.Security;
-using System.Security.Principal;
 using System.Threading.Tasks;
 
 namespace PageControlSpoolMonitor

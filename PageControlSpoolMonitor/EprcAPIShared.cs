@@ -1,9 +1,7 @@
 using System;
 using System.Dynamic;
-using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using log4net;
 
 namespace PageControlSpoolMonitor
 {

@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Linq;
 using System.Threading.Tasks;
 using Easy.Logger.Interfaces;
 using Clifton.Core.Pipes;
 using Newtonsoft.Json;
-using System.Diagnostics;
-using System.Security.Principal;
 using System.Threading;
 using System.Windows.Forms;
 

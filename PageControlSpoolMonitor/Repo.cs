@@ -1,13 +1,10 @@
 using Dapper;
-using Easy.Logger;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Data.SqlClient;
-using System.Linq;
 using System.IO;
 using Dapper.Contrib.Extensions;
-using PrinterQueueWatch;
 
 
 

@@ -4,7 +4,6 @@ using PrinterQueueWatch;
 using System;
 using static PrinterQueueWatch.SpoolerApiConstantEnumerations;
 using System.Collections.Generic;
-using Dapper;
 
 namespace PageControlSpoolMonitor
 {

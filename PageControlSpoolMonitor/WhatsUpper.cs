@@ -1,11 +1,7 @@
-using Dapper.Contrib.Extensions;
 using Easy.Logger.Interfaces;
 using log4net;
-using log4net.Appender;
 using Newtonsoft.Json;
-using PageControlSpoolMonitor.Properties;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.IO;

@@ -1,9 +1,3 @@
-using System.Windows.Forms;
-using Dapper;
-using Dapper.Contrib.Extensions;
-using System.Data.SQLite;
-using Easy.Logger.Interfaces;
-
 namespace PageControlSpoolMonitor
 {
     /// <summary>
